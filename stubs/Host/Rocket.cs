@@ -154,10 +154,13 @@ namespace Rocket.Unturned.Chat
 {
     public static class UnturnedChat
     {
-        /// <summary>Prints the chat line with its colour as #rrggbb.</summary>
+        /// <summary>Prints the chat line with its colour as #rrggbb, and in that colour on a terminal.</summary>
         public static void Say(string message, Color color)
         {
-            Console.WriteLine("[chat " + ToHex(color) + "] " + message);
+            var line = "[chat " + ToHex(color) + "] " + message;
+            Console.WriteLine(Console.IsOutputRedirected
+                ? line
+                : "\u001b[38;2;" + ToByte(color.r) + ";" + ToByte(color.g) + ";" + ToByte(color.b) + "m" + line + "\u001b[0m");
         }
 
         /// <summary>Parses #rrggbb; anything else gives null.</summary>
