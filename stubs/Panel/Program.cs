@@ -54,6 +54,13 @@ var listener = new HttpListener();
 listener.Prefixes.Add(prefix);
 listener.Start();
 var basePath = new Uri(prefix).AbsolutePath;
+var heartbeatAnswer = allowedCommands == null
+    ? "{\"ok\":true}"
+    : new JsonObject
+    {
+        ["ok"] = true,
+        ["config"] = new JsonObject { ["allowedCommands"] = new JsonArray(allowedCommands.Select(command => (JsonNode)command).ToArray()) }
+    }.ToJsonString();
 Console.WriteLine("Panel stand-in listening on " + prefix + (allowedCommands == null ? "" : " (allowedCommands: " + string.Join(",", allowedCommands) + ")"));
 
 while (true)
@@ -78,16 +85,7 @@ while (true)
     var segments = path.Split('/');
     if (request.HttpMethod == "POST" && path == "heartbeat")
     {
-        if (allowedCommands != null)
-        {
-            var allowed = new JsonArray();
-            foreach (var command in allowedCommands)
-            {
-                allowed.Add(command);
-            }
-
-            answer = new JsonObject { ["ok"] = true, ["config"] = new JsonObject { ["allowedCommands"] = allowed } }.ToJsonString();
-        }
+        answer = heartbeatAnswer;
     }
     else if (request.HttpMethod == "GET" && path == "commands")
     {
