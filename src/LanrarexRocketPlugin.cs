@@ -552,10 +552,11 @@ namespace Lanrarex.RocketMod
             }
 
             // Lets the waiting poll loop finish on unload even if Update never runs the queued
-            // command.
+            // command; the registration is disposed once the completion is set.
             if (cancellationToken.CanBeCanceled)
             {
-                cancellationToken.Register(() => completion.TrySetCanceled());
+                var registration = cancellationToken.Register(() => completion.TrySetCanceled());
+                completion.Task.ContinueWith(_ => registration.Dispose(), TaskContinuationOptions.ExecuteSynchronously);
             }
 
             return completion.Task;
