@@ -345,7 +345,7 @@ namespace Lanrarex.RocketMod
             lock (_playerLock)
             {
                 // Zero and missing pings are excluded so they do not drag the average down; e.g.
-                // pings 40, 0, 61 average to 51 (50.5 rounded to even).
+                // pings 40, 0, 61 average to 50 (50.5 rounded to even).
                 var pings = _livePlayers.Values
                     .Where(player => player.Ping.HasValue && player.Ping.Value > 0)
                     .Select(player => player.Ping.Value)
