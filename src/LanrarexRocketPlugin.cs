@@ -219,11 +219,11 @@ namespace Lanrarex.RocketMod
 
             try
             {
-                var csteamId = player.GetType().GetProperty("CSteamID", BindingFlags.Instance | BindingFlags.Public);
-                var csteam = csteamId?.GetValue(player, null);
-                if (csteam != null)
+                var steamIdProperty = player.GetType().GetProperty("CSteamID", BindingFlags.Instance | BindingFlags.Public);
+                var steamId = steamIdProperty?.GetValue(player, null);
+                if (steamId != null)
                 {
-                    return csteam.ToString();
+                    return steamId.ToString();
                 }
             }
             catch
@@ -232,8 +232,8 @@ namespace Lanrarex.RocketMod
 
             try
             {
-                var id = player.GetType().GetProperty("Id", BindingFlags.Instance | BindingFlags.Public);
-                var value = id?.GetValue(player, null) as string;
+                var idProperty = player.GetType().GetProperty("Id", BindingFlags.Instance | BindingFlags.Public);
+                var value = idProperty?.GetValue(player, null) as string;
                 if (!string.IsNullOrWhiteSpace(value))
                 {
                     return value;
@@ -299,9 +299,9 @@ namespace Lanrarex.RocketMod
         {
             try
             {
-                var candidates = new[] { "channel", "owner", "playerID", "group" };
+                var propertyPath = new[] { "channel", "owner", "playerID", "group" };
                 object value = player?.Player;
-                foreach (var name in candidates)
+                foreach (var name in propertyPath)
                 {
                     if (value == null)
                     {
