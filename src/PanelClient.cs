@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -22,7 +23,7 @@ namespace Lanrarex.RocketMod
     public class PanelCommandResponse
     {
         public bool Ok { get; set; }
-        public System.Collections.Generic.List<PanelCommandJob> Commands { get; set; }
+        public List<PanelCommandJob> Commands { get; set; }
     }
 
     public class PanelClient : IDisposable
