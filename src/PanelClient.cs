@@ -87,7 +87,7 @@ namespace Lanrarex.RocketMod
             {
                 try
                 {
-                    using (var response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
+                    using (var response = await request.GetResponseAsync().ConfigureAwait(false))
                     using (var stream = response.GetResponseStream())
                     using (var reader = new StreamReader(stream ?? Stream.Null))
                     {
